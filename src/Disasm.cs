@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
-using C1;
+using static de1c77.C1;
 
 namespace de1c77
 {

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Text;
 using static de1c77.C1;
@@ -231,10 +232,10 @@ namespace de1c77
                 sbCode.AppendLine();
             }
             // Drops the final line break that AppendLine added after the last instruction, so the
-            // listing doesn't end with a blank line. On Windows that break is "\r\n", which is two
-            // characters. If sA >= eA nothing was appended and the length is 0, so Remove is
-            // called with -2 and throws ArgumentOutOfRangeException.
-            return sbCode.Remove(sbCode.Length - 2, 2);
+            // listing doesn't end with a blank line. That break is Environment.NewLine: "\r\n" on
+            // Windows, "\n" under Mono. If sA >= eA nothing was appended and the length is 0, so
+            // Remove is called with a negative index and throws ArgumentOutOfRangeException.
+            return sbCode.Remove(sbCode.Length - Environment.NewLine.Length, Environment.NewLine.Length);
         }
 
         /// <summary>

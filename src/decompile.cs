@@ -836,7 +836,7 @@ namespace de1c77
                             StackPush(stack, item.Address, "Контекст");
                             break;
                         default:
-                            throw new Exception("DoDecompile(): неизвестный OPCODE -- " + item.Instruction.ToString("X2"));
+                            throw new Exception("DoDecompile(): неизвестный OPCODE -- " + ((int)item.Instruction).ToString("X2"));
                     }
                 }
             }

@@ -32,7 +32,9 @@ namespace de1c77.Tests
             string path = Path.GetTempFileName();
             using (var stream = File.Create(path))
                 new XmlSerializer(typeof(C1Module)).Serialize(stream, module);
-            return new MainForm(new string[0]).Open(path);
+            var view = new MainForm(new string[0]).Open(path);
+            File.Delete(path);
+            return view;
         }
 
         static string Source(C1FunctionView view, int n)

@@ -199,6 +199,7 @@ namespace de1c77
                     // lookup that immediately follows it.
                     case Asm.PUSHSTOF:
                         while (setID.Count > 0) setID.Pop();
+                        stack.Pop();
                         stack.Push("");
                         break;
                     case Asm.CALLOBJPROC:
@@ -225,6 +226,7 @@ namespace de1c77
                         break;
                     case Asm.PUSHDEFPARAM:
                         while (setID.Count > 0) setID.Pop();
+                        stack.Pop();
                         stack.Push("");
                         break;
                     case Asm.PUSHCNTXDEFPARAM:

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Xml.Serialization;
 using Xunit;
 using static de1c77.C1;
@@ -159,6 +160,30 @@ namespace de1c77.Tests
                 "Процедура П( А, Б )",
                 "\tБ = ?( ( А > 0 ), \"Да\", ?( ( А < 0 ), \"Минус\", \"Ноль\" ) );",
                 "КонецПроцедуры"), Source(view, 0));
+        }
+
+        [Fact]
+        public void CountsAnArrayItemAndAnOmittedArgumentAsOneValueOfAnInlineIf()
+        {
+            // A miscount reaches a modal error box, so the text is awaited on another thread.
+            var module = new C1Module { Functions = { new C1Function { Name = "Модуль", Address = 24 }, Procedure(0, "А", "Б"),
+                new C1Function { Num = 2, Name = "Ф", Type = C1FunctionType.Function, NumOfParams = 2, Address = 23 } },
+                Constants = { Literal("0"), Literal("1") } };
+            module.Functions[0].FuncParams.Add(new FuncParam { Name = "Массив", Kind = FuncParamKind.Loc, Dim = 3 });
+            var view = Open(module,
+                "PUSH 1", "PUSH 0", "PUSHCONST 0", "GT", "JZ 8", "PUSHCONST 1", "PUSHSTOF 0", "JMP 9", "PUSHCONST 0", "ASSIGN",
+                /* 10 */ "PUSH 1", "PUSH 0", "PUSHCONST 0", "GT", "JZ 20", "PUSHCONST 0", "PUSHDEFPARAM 0", "PUSHCONST 1", "CALL 2", "JMP 21",
+                /* 20 */ "PUSHCONST 0", "ASSIGN", "RET", "RET", "RET");
+            string text = null;
+            var thread = new Thread(() => text = Source(view, 1)) { IsBackground = true };
+            thread.Start();
+
+            Assert.True(thread.Join(TimeSpan.FromSeconds(10)));
+            Assert.Equal(Lines(
+                "Процедура П( А, Б )",
+                "\tБ = ?( ( А > 0 ), Массив[ 1 ], 0 );",
+                "\tБ = ?( ( А > 0 ), Ф( , 1 ), 0 );",
+                "КонецПроцедуры"), text);
         }
 
         [Fact]

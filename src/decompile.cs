@@ -30,16 +30,16 @@ namespace de1c77
         static int EndAddress;
 
         /// <summary>
-        /// sA and eA are indexes into PCodess, with eA exclusive. The result is the full text of
+        /// sA and eA are indexes into pCode, with eA exclusive. The result is the full text of
         /// the function, including its header and footer.
         /// </summary>
-        public static StringBuilder Do(ref Context C1Contextsss, ref List<C1Function> Functionsss, ref List<Constant> Constantsss, ref Dictionary<int, PCodeData> PCodess, int sA, int eA, C1Function currentFunction, Control globalModuless)
+        public static StringBuilder Do(ref Context contexts, ref List<C1Function> functions, ref List<Constant> constants, ref Dictionary<int, PCodeData> pCode, int sA, int eA, C1Function currentFunction, Control globalModule)
         {
-            C1Contexts = C1Contextsss;
-            Functions = Functionsss;
-            Constants = Constantsss;
-            PCode = PCodess;
-            GlobalModule = globalModuless;
+            C1Contexts = contexts;
+            Functions = functions;
+            Constants = constants;
+            PCode = pCode;
+            GlobalModule = globalModule;
             CurrentFunction = currentFunction;
             StartAddress = sA;
             EndAddress = eA;

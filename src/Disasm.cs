@@ -16,18 +16,14 @@ namespace de1c77
             // funcNum must be a valid index into Functions, or the indexer throws
             // ArgumentOutOfRangeException.
             C1Function cFunc = Functions[funcNum];
-            var cParams = cFunc.FuncParams;
 
             StringBuilder sbCode = new StringBuilder();
 
-            PCodeData oData = new PCodeData();
             // The range is half-open: sA is listed and eA is not. Every key from sA to eA - 1 must
             // exist in PCode, or the lookup throws KeyNotFoundException.
             for (int n = sA; n < eA; n++)
             {
-                PCodeData oNextData = PCode[n];
-                PCodeData oPrevData = oData;
-                oData = oNextData;
+                PCodeData oData = PCode[n];
 
                 // Each line starts with the address as 8 decimal digits, then the raw opcode as 2
                 // hex digits and the parameter as 6 hex digits. Address 12, opcode 0x1A and
@@ -41,7 +37,7 @@ namespace de1c77
                         break;
                     case Asm.LINE:
                         // Uses the same 8-digit decimal form as the address column.
-                        sbCode.Append("LINE " + (oData.Param).ToString("D8"));
+                        sbCode.Append("LINE " + oData.Param.ToString("D8"));
                         break;
                     case Asm.SETID:
                         sbCode.Append("SETID #" + oData.Param);
@@ -171,13 +167,13 @@ namespace de1c77
                         // The jump target is printed as 8 decimal digits, the same as the address
                         // column. With parameter 42 the line reads "JMP 00000042", which can be
                         // found as the "00000042:" line in the listing.
-                        sbCode.Append("JMP " + (oData.Param).ToString("D8"));
+                        sbCode.Append("JMP " + oData.Param.ToString("D8"));
                         break;
                     case Asm.JNZ:
-                        sbCode.Append("JNZ " + (oData.Param).ToString("D8"));
+                        sbCode.Append("JNZ " + oData.Param.ToString("D8"));
                         break;
                     case Asm.JZ:
-                        sbCode.Append("JZ " + (oData.Param).ToString("D8"));
+                        sbCode.Append("JZ " + oData.Param.ToString("D8"));
                         break;
 
                     case Asm.EQ:
@@ -206,7 +202,7 @@ namespace de1c77
                     case Asm.PUSHTRY:
                         // The parameter is shown as an address in the same 8-digit decimal form,
                         // the start of the catch code.
-                        sbCode.Append("PUSHTRY (CATCH " + (oData.Param).ToString("D8") + ")");
+                        sbCode.Append("PUSHTRY (CATCH " + oData.Param.ToString("D8") + ")");
                         break;
                     case Asm.POPTRY:
                         sbCode.Append("POPTRY #" + oData.Param);

@@ -44,7 +44,6 @@ namespace de1c77
             StartAddress = sA;
             EndAddress = eA;
             StringBuilder d = new StringBuilder();
-            d.Length = 0;
             // The stack holds finished statement and block lines, with the first line of the
             // function at the bottom.
             Stack<string> stack = DoDecompile();
@@ -387,7 +386,6 @@ namespace de1c77
             FuncParam var;
             int num;
             string operh, operl, _str;
-            string[] _strs;
             string str;
             PCodeData _pcodeData, _item;
             // ifStack, ifAsExpressionStack and loopStack hold "tag_<addr>;tag_<addr>;kind" strings
@@ -616,7 +614,7 @@ namespace de1c77
                             // INCR/DECR closes the innermost For loop, which must be on top of
                             // loopStack.
                             if (loopStack.Count == 0) throw new Exception("DoDecompile(): loopStack.Count == 0");
-                            if ((_strs = loopStack.Pop().Split(';'))[2] == "ДляПо")
+                            if (loopStack.Pop().Split(';')[2] == "ДляПо")
                             {
                                 StackPop(stack);
                                 StackPush(stack, item.Address, "КонецЦикла;" + Environment.NewLine);
@@ -659,7 +657,7 @@ namespace de1c77
                                 {
                                     // The instruction just before the JZ target is the JMP over
                                     // the else part. Its parameter is the end of the whole if.
-                                    _pcodeData = PCode[(_item.Param - 1)];
+                                    _pcodeData = PCode[_item.Param - 1];
                                     if (IsIfAsExpression(_item.Address, i))
                                     {
                                         StackPush(stack, item.Address, StackPop(stack).Replace("Если", "?( ").Replace("Тогда" + Environment.NewLine, ", "));
@@ -742,7 +740,7 @@ namespace de1c77
                             {
                                 if (_item.Instruction == Asm.JZ)
                                 {
-                                    _pcodeData = PCode[(_item.Param - 3)];
+                                    _pcodeData = PCode[_item.Param - 3];
                                     // An INCR three before the JZ target marks a For loop. Under
                                     // the condition lie the two assignments compiled for its start
                                     // and limit. They become "Для i = start По limit Цикл". Its
@@ -758,7 +756,7 @@ namespace de1c77
                                     }
                                     else
                                     {
-                                        _pcodeData = PCode[StartAddress + (_item.Param) - StartAddress - 1];
+                                        _pcodeData = PCode[_item.Param - 1];
                                         if (IsIfAsExpression(_item.Address, i))
                                         {
                                             StackPush(stack, item.Address, StackPop(stack).Replace("Если", "?( ").Replace("Тогда" + Environment.NewLine, ", "));

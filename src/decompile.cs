@@ -344,14 +344,12 @@ namespace de1c77
         /// </summary>
         static bool IsIfElse(Stack<string> ifStack)
         {
-            string[] ss = ifStack.ToArray();
-            string s = ss[0].Replace("Иначе_", "").Replace("КонецЕсли_", "");
-            string[] s1 = s.Split(';');
-            for (int i = 1; i < ss.Length; i++)
+            string[] entries = ifStack.ToArray();
+            string[] newest = entries[0].Replace("Иначе_", "").Replace("КонецЕсли_", "").Split(';');
+            for (int i = 1; i < entries.Length; i++)
             {
-                string s2 = ss[i].Replace("Иначе_", "").Replace("КонецЕсли_", "");
-                string[] s3 = s2.Split(';');
-                if (s1[1] == s3[1]) return true;
+                string[] older = entries[i].Replace("Иначе_", "").Replace("КонецЕсли_", "").Split(';');
+                if (newest[1] == older[1]) return true;
             }
             return false;
         }
@@ -383,7 +381,7 @@ namespace de1c77
         {
             Stack<string> stack = new Stack<string>();
             C1Function param;
-            FuncParam var;
+            FuncParam variable;
             int num;
             string operh, operl, _str;
             string str;
@@ -414,12 +412,12 @@ namespace de1c77
 
                     if (loopStack.Count > 0)
                     {
-                        string[] strs1 = loopStack.Peek().Split(';');
-                        int num1 = Int32.Parse(strs1[0].Replace("КонецЦикла_", ""));
+                        string[] fields = loopStack.Peek().Split(';');
+                        int loopEndAddress = Int32.Parse(fields[0].Replace("КонецЦикла_", ""));
                         // For a Пока loop, the end address is the backward JMP itself. That jump
                         // is consumed here by the continue, so it is never translated as
                         // Продолжить.
-                        if (item.Address == num1 && strs1[2] == "Пока")
+                        if (item.Address == loopEndAddress && fields[2] == "Пока")
                         {
                             StackPush(stack, item.Address, "КонецЦикла;" + Environment.NewLine);
                             loopStack.Pop();
@@ -429,12 +427,12 @@ namespace de1c77
 
                     if (ifAsExpressionStack.Count > 0)
                     {
-                        string[] strs1 = ifAsExpressionStack.Peek().Split(';');
-                        int num2 = Int32.Parse(strs1[0].Replace("?Иначе_", ""));
-                        int num3 = Int32.Parse(strs1[1].Replace("?КонецЕсли_", ""));
+                        string[] fields = ifAsExpressionStack.Peek().Split(';');
+                        int elseAddress = Int32.Parse(fields[0].Replace("?Иначе_", ""));
+                        int endIfAddress = Int32.Parse(fields[1].Replace("?КонецЕсли_", ""));
                         // At the else address, the condition and the then-value are joined. For
                         // example, "?( a > b, " plus "x" becomes "?( a > b, x, ".
-                        if (num2 == item.Address)
+                        if (elseAddress == item.Address)
                         {
                             string arg1 = StackPop(stack);
                             StackPush(stack, item.Address, StackPop(stack) + arg1 + ", ");
@@ -442,7 +440,7 @@ namespace de1c77
                         // At the end address, the else-value closes the expression. Enclosing
                         // inline ifs whose end lies at or before this address are closed in the
                         // same step, innermost first.
-                        if (num3 == item.Address)
+                        if (endIfAddress == item.Address)
                         {
                             string arg = StackPop(stack);
                             StackPush(stack, item.Address, StackPop(stack) + arg + " )");
@@ -458,18 +456,18 @@ namespace de1c77
 
                     if (ifStack.Count > 0)
                     {
-                        string[] strs1 = ifStack.Peek().Split(';');
-                        int num2 = Int32.Parse(strs1[0].Replace("Иначе_", ""));
-                        int num3 = Int32.Parse(strs1[1].Replace("КонецЕсли_", ""));
-                        if (num2 == item.Address)
+                        string[] fields = ifStack.Peek().Split(';');
+                        int elseAddress = Int32.Parse(fields[0].Replace("Иначе_", ""));
+                        int endIfAddress = Int32.Parse(fields[1].Replace("КонецЕсли_", ""));
+                        if (elseAddress == item.Address)
                         {
                             StackPush(stack, item.Address, "Иначе" + Environment.NewLine);
                         }
-                        if (num3 == item.Address)
+                        if (endIfAddress == item.Address)
                         {
                             // When the else and end addresses coincide, there is no real else
                             // branch, so the Иначе just pushed is removed again.
-                            if (num2 == num3) StackPop(stack);
+                            if (elseAddress == endIfAddress) StackPop(stack);
                             StackPush(stack, item.Address, "КонецЕсли;" + Environment.NewLine);
                             ifStack.Pop();
                             while (ifStack.Count > 0 && Int32.Parse(ifStack.Peek().Replace("Иначе_", "").Replace("КонецЕсли_", "").Split(';')[1]) <= item.Address) ifStack.Pop();
@@ -516,15 +514,15 @@ namespace de1c77
                             StackPush(stack, item.Address, CurrentFunction.FuncParams[item.Param].Name);
                             break;
                         case Asm.PUSHST:
-                            var = GetFromVarsByID(item.Param, ref setID);
-                            StackPush(stack, item.Address, var.Name);
+                            variable = GetFromVarsByID(item.Param, ref setID);
+                            StackPush(stack, item.Address, variable.Name);
                             break;
                         case Asm.PUSHOF:
                             StackPush(stack, item.Address, CurrentFunction.FuncParams[item.Param].Name + "[ " + StackPop(stack) + " ]");
                             break;
                         case Asm.PUSHSTOF:
-                            var = GetFromVarsByID(item.Param, ref setID);
-                            StackPush(stack, item.Address, var.Name + "[ " + StackPop(stack) + " ]");
+                            variable = GetFromVarsByID(item.Param, ref setID);
+                            StackPush(stack, item.Address, variable.Name + "[ " + StackPop(stack) + " ]");
                             break;
                         case Asm.PUSHCONST:
                             while (setID.Count > 0) setID.Pop();
@@ -684,9 +682,9 @@ namespace de1c77
                         case Asm.JMP:
                             if (loopStack.Count > 0)
                             {
-                                string[] strs1 = loopStack.Peek().Split(';');
-                                int num1 = Int32.Parse(strs1[0].Replace("КонецЦикла_", ""));
-                                switch (strs1[2])
+                                string[] fields = loopStack.Peek().Split(';');
+                                int loopEndAddress = Int32.Parse(fields[0].Replace("КонецЦикла_", ""));
+                                switch (fields[2])
                                 {
                                     case "ДляПо":
                                         // A jump to just past the counter step (INCR/DECR three
@@ -706,7 +704,7 @@ namespace de1c77
                                         // instruction is a break, and any backward jump is a
                                         // continue. The loop's own closing jump never reaches
                                         // here.
-                                        if (item.Param - 1 == num1)
+                                        if (item.Param - 1 == loopEndAddress)
                                             if (!stack.Peek().StartsWith("Возврат "))
                                                 StackPush(stack, item.Address, "Прервать;" + Environment.NewLine);
                                         if (item.Address > item.Param)
